@@ -1,0 +1,17 @@
+using System.Threading.Tasks;
+
+namespace ValleTia.Transfer
+{
+	/// <summary>
+	/// Steps for moving the transfer into an offline simulation station.
+	/// </summary>
+	public interface IGoOfflineToStation
+	{
+		void EnsureStation();
+		/// <summary>
+		/// Returns a string, likely passed as systemId to SyncToStation.
+		/// </summary>
+		Task<string> StartStationController(string systemPath);
+		Task SyncToStation(string systemId);
+	}
+}
