@@ -143,13 +143,13 @@ namespace ValleTia.Transfer
 				OnPropertyChanged("DisabledReason");
 				if (_isTransferring || _isUpdating || _engine == null)
 					return false;
-				EndPointAccessor source = Direction == TransferDirection.FirstToSecondEndPoint ? _engine.FirstEndPoint : _engine.SecondEndPoint;
+				ITransferEndpoint source = Direction == TransferDirection.FirstToSecondEndPoint ? _engine.FirstEndPoint : _engine.SecondEndPoint;
 				if (!source.HasReadAccess("/RAPID", out _disabledReason))
 				{
 					OnPropertyChanged("DisabledReason");
 					return false;
 				}
-				EndPointAccessor target = Direction == TransferDirection.FirstToSecondEndPoint ? _engine.SecondEndPoint : _engine.FirstEndPoint;
+				ITransferEndpoint target = Direction == TransferDirection.FirstToSecondEndPoint ? _engine.SecondEndPoint : _engine.FirstEndPoint;
 				if (!target.HasWriteAccess("/RAPID", out _disabledReason))
 				{
 					OnPropertyChanged("DisabledReason");

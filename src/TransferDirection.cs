@@ -6,6 +6,8 @@ namespace ValleTia.Transfer
 	public enum TransferDirection
 	{
 		MasterToSlave,
-		SlaveToMaster
+		SlaveToMaster,
+		FirstToSecond = MasterToSlave,
+		FirstToSecondEndPoint = MasterToSlave
 	}
 }

@@ -2,7 +2,6 @@ using ABB.Robotics.RobotStudio;
 using ABB.Robotics.RobotStudio.Controllers;
 using ABB.Robotics.RobotStudio.Environment;
 using RobotStudio.API.Internal;
-using RobotStudio.Controls.Internal;
 using System;
 using System.Windows.Forms;
 using System.Windows.Forms.Integration;
