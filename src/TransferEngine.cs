@@ -705,9 +705,9 @@ namespace ValleTia.Transfer
                     var engine = new DiffEngine();
                     engine.ProcessDiff(list1, list2, DiffEngineLevel.SlowPerfect);
                     var report = engine.DiffReport();
-                    // Replace spans are left out of the total, so only the lengths of the other
-                    // span kinds are summed.
-                    moduleElem.ChangedLines = report.Cast<DiffResultSpan>().Where(s => s.Status != DiffResultSpanStatus.Replace).Sum(s => s.Length);
+                    // Unchanged spans are left out of the total, so only the lengths of the
+                    // changed span kinds are summed.
+                    moduleElem.ChangedLines = report.Cast<DiffResultSpan>().Where(s => s.Status != DiffResultSpanStatus.NoChange).Sum(s => s.Length);
                 });
             }
         }
@@ -793,7 +793,7 @@ namespace ValleTia.Transfer
 
         public async Task<bool> Transfer(TransferElement root, TransferDirection direction)
         {            
-            var targetRef = direction == TransferDirection.FirstToSecond ? _relation.FirstEndPoint : _relation.SecondEndPoint;
+            var targetRef = direction == TransferDirection.FirstToSecond ? _relation.SecondEndPoint : _relation.FirstEndPoint;
             var targetEndpoint = direction == TransferDirection.FirstToSecond ? SecondEndPoint : FirstEndPoint;
             var sourceEndpoint = direction == TransferDirection.FirstToSecond ? FirstEndPoint : SecondEndPoint;
 
