@@ -8,7 +8,7 @@ namespace ValleTia.GUISupport
     /// </summary>
     public abstract class DialogCtrl : UserControl
     {
-        readonly TableLayoutPanel _rows = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 3, Padding = new Padding(8) };
+        readonly TableLayoutPanel _rows = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, ColumnCount = 3, Padding = new Padding(8) };
 
         protected DialogCtrl(string caption)
         {
