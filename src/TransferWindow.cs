@@ -66,6 +66,7 @@ namespace ValleTia.Transfer
         void TransferWindow_Closed(object sender, EventArgs e)
         {
             ControllerManager.Relations.RelationChanged -= Relations_RelationChanged;
+            _transferControl.Dispose();
         }
 
         public async Task Init()
