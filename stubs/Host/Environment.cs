@@ -57,13 +57,6 @@ namespace ABB.Robotics.RobotStudio.Environment
     {
         static readonly Dictionary<string, CommandBarButton> _buttons = new Dictionary<string, CommandBarButton>();
 
-        CommandBarButton(string id)
-        {
-            Id = id;
-        }
-
-        public string Id { get; }
-
         public event EventHandler<ExecuteCommandEventArgs> ExecuteCommand;
         public event EventHandler<UpdateCommandUIEventArgs> UpdateCommandUI;
         public event EventHandler<TrackCommandBarControlEventArgs> TrackCommandBarControl;
@@ -72,21 +65,8 @@ namespace ABB.Robotics.RobotStudio.Environment
         {
             CommandBarButton button;
             if (!_buttons.TryGetValue(id, out button))
-                _buttons.Add(id, button = new CommandBarButton(id));
+                _buttons.Add(id, button = new CommandBarButton());
             return button;
-        }
-
-        /// <summary>
-        /// What the host does before it draws the button: whether it is enabled, and its tooltip.
-        /// </summary>
-        public bool Update(out string disabledReason)
-        {
-            var update = new UpdateCommandUIEventArgs(Id);
-            UpdateCommandUI?.Invoke(this, update);
-            var track = new TrackCommandBarControlEventArgs(Id);
-            TrackCommandBarControl?.Invoke(this, track);
-            disabledReason = track.DisabledReason;
-            return update.Enabled;
         }
     }
 
@@ -214,8 +194,7 @@ namespace RobotStudio.UI.Rapid.DiffDocumentWindows
 {
     public enum DiffTextType
     {
-        Unknown,
-        Rapid
+        Unknown
     }
 
     /// <summary>

@@ -171,17 +171,13 @@ namespace RobotStudio.Services.Rapid.DifferenceEngine
     /// </summary>
     public class DiffResultSpan
     {
-        internal DiffResultSpan(DiffResultSpanStatus status, int sourceIndex, int destIndex, int length)
+        internal DiffResultSpan(DiffResultSpanStatus status, int length)
         {
             Status = status;
-            SourceIndex = sourceIndex;
-            DestIndex = destIndex;
             Length = length;
         }
 
         public DiffResultSpanStatus Status { get; }
-        public int SourceIndex { get; }
-        public int DestIndex { get; }
         public int Length { get; }
     }
 
@@ -196,24 +192,23 @@ namespace RobotStudio.Services.Rapid.DifferenceEngine
         {
             var diff = Differ.Instance.CreateLineDiffs(source.Text, destination.Text, source.IgnoreWhiteSpace || destination.IgnoreWhiteSpace);
             _report.Clear();
-            int s = 0, d = 0;
+            var line = 0;
             foreach (var block in diff.DiffBlocks)
             {
                 var replaced = Math.Min(block.DeleteCountA, block.InsertCountB);
-                Add(DiffResultSpanStatus.NoChange, s, d, block.DeleteStartA - s);
-                Add(DiffResultSpanStatus.Replace, block.DeleteStartA, block.InsertStartB, replaced);
-                Add(DiffResultSpanStatus.DeleteSource, block.DeleteStartA + replaced, -1, block.DeleteCountA - replaced);
-                Add(DiffResultSpanStatus.AddDestination, -1, block.InsertStartB + replaced, block.InsertCountB - replaced);
-                s = block.DeleteStartA + block.DeleteCountA;
-                d = block.InsertStartB + block.InsertCountB;
+                Add(DiffResultSpanStatus.NoChange, block.DeleteStartA - line);
+                Add(DiffResultSpanStatus.Replace, replaced);
+                Add(DiffResultSpanStatus.DeleteSource, block.DeleteCountA - replaced);
+                Add(DiffResultSpanStatus.AddDestination, block.InsertCountB - replaced);
+                line = block.DeleteStartA + block.DeleteCountA;
             }
-            Add(DiffResultSpanStatus.NoChange, s, d, diff.PiecesOld.Count - s);
+            Add(DiffResultSpanStatus.NoChange, diff.PiecesOld.Count - line);
         }
 
-        void Add(DiffResultSpanStatus status, int sourceIndex, int destIndex, int length)
+        void Add(DiffResultSpanStatus status, int length)
         {
             if (length > 0)
-                _report.Add(new DiffResultSpan(status, sourceIndex, destIndex, length));
+                _report.Add(new DiffResultSpan(status, length));
         }
 
         public ArrayList DiffReport() => _report;

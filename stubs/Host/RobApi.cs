@@ -77,12 +77,6 @@ namespace RobotStudio.Services.RobApi
     {
         internal readonly Dictionary<string, RobModule> Modules = new Dictionary<string, RobModule>(StringComparer.OrdinalIgnoreCase);
 
-        public RobTask(string name)
-        {
-            Name = name;
-        }
-
-        public string Name { get; }
         public RobExecutionState ExecutionState { get; internal set; }
     }
 
@@ -134,7 +128,7 @@ namespace RobotStudio.Services.RobApi
 
         public RobTask AddTask(string name)
         {
-            var task = new RobTask(name);
+            var task = new RobTask();
             Tasks.Add(name, task);
             return task;
         }
