@@ -356,7 +356,7 @@ namespace ValleTia.Transfer
           // A task that is missing from the retained list is not treated as busy.
           if (task != null && task.ExecutionState == RobExecutionState.Busy)
           {
-            reason = TransferResource.AccessTaskExecuting;
+            reason = string.Format(TransferResource.AccessTaskExecuting, modurl.TaskName);
             return false;
           }
         }

@@ -163,7 +163,7 @@ namespace ValleTia.Transfer.Tests
                 conn.SetTaskExecutionState("T_ROB1", RobExecutionState.Busy);
                 Assert.Equal("/RAPID/T_ROB1", access.Last());
                 Assert.False(ep.HasWriteAccess("/RAPID/T_ROB1", out reason));
-                Assert.Equal(TransferResource.AccessTaskExecuting, reason);
+                Assert.Equal("Execution of task \"T_ROB1\" is in ongoing. Cannot write", reason);
                 conn.SetTaskExecutionState("T_ROB1", RobExecutionState.Ready);
 
                 conn.Mastership.Policy = RobMastershipPolicy.Mandatory;
