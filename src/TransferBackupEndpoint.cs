@@ -200,9 +200,7 @@ namespace ValleTia.Transfer
 
             reason = string.Empty;
 
-            // Returns the read flag, so a writable but unreadable path reports false with an empty
-            // reason.
-            return r;
+            return w;
         }
 
         public event Action<string> RapidChange;

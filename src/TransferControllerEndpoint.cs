@@ -82,8 +82,10 @@ namespace ValleTia.Transfer
       {
         await UpdateSubscriptions();
       }
-      catch
-      { }
+      catch (Exception ex)
+      {
+        ApplicationLogger.LogException(ex);
+      }
 
       OnAccessChange("/");
       OnRapidChange("/RAPID");

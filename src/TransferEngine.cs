@@ -729,7 +729,7 @@ namespace ValleTia.Transfer
             // Nodes with fewer than four children are skipped. Duplicate names, compared ignoring
             // case, keep only the first node, so a key collision can happen only when names are
             // equal but types differ.
-            return pd.Ast.ChildCollection("DataDeclarations").Where(n => n.Value != "DataDeclaration").Where(n => n.Children.Count >= 4).Distinct(
+            return pd.Ast.ChildCollection("DataDeclarations").Where(n => n.Value == "DataDeclaration").Where(n => n.Children.Count >= 4).Distinct(
                 new LambdaComparer<IAstNode>((a, b) => string.Equals(GetNameFromDataDeclarationNode(a), GetNameFromDataDeclarationNode(b), StringComparison.OrdinalIgnoreCase))).
                 ToDictionary(n => GetTypeFromDataDeclarationNode(n) + " " + GetNameFromDataDeclarationNode(n), StringComparer.OrdinalIgnoreCase);
         }

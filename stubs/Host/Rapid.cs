@@ -96,7 +96,7 @@ namespace RobotStudio.Services.Rapid.Language
         static readonly Regex Data = new Regex(@"\b(?:(?:LOCAL|TASK)\s+)?(?<kind>VAR|PERS|CONST)\s+(?<type>\w+)\s+(?<name>\w+)(?<value>[^;]*);", RegexOptions.IgnoreCase);
 
         /// <summary>
-        /// Parses the module-level data declarations (child 0 the type, child 1 the name, child 2 the
+        /// Parses the module-level "DataDeclaration" nodes (child 0 the type, child 1 the name, child 2 the
         /// storage kind, child 3 the rest up to the semicolon) and the PROC, FUNC and TRAP routines
         /// (child 0 the name, or for FUNC child 0 the type and child 1 the name).
         /// </summary>
@@ -119,7 +119,7 @@ namespace RobotStudio.Services.Rapid.Language
                 foreach (Match m in Data.Matches(masked))
                 {
                     var kind = m.Groups["kind"];
-                    data.Children.Add(new AstNode(kind.Value.ToUpperInvariant(), m.Index, m.Length, Word(m.Groups["type"]), Word(m.Groups["name"]), Word(kind), Word(m.Groups["value"], text)));
+                    data.Children.Add(new AstNode("DataDeclaration", m.Index, m.Length, Word(m.Groups["type"]), Word(m.Groups["name"]), Word(kind), Word(m.Groups["value"], text)));
                 }
                 return new RapidParseData(new AstNode("Module", 0, text.Length, data, routines));
             });
