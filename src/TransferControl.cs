@@ -119,17 +119,17 @@ namespace ValleTia.Transfer
 		public double ArrowAngle
 		{
 			// 0 degrees points the arrow from the first end point to the second; 180 reverses it.
-			get { return Direction == TransferDirection.FirstToSecondEndPoint ? 0.0 : 180.0; }
+			get { return Direction == TransferDirection.MasterToSlave ? 0.0 : 180.0; }
 		}
 
 		public string FirstEndPointCaption
 		{
-			get { return Direction == TransferDirection.FirstToSecondEndPoint ? TransferResource.Source : TransferResource.Target; }
+			get { return Direction == TransferDirection.MasterToSlave ? TransferResource.Source : TransferResource.Target; }
 		}
 
 		public string SecondEndPointCaption
 		{
-			get { return Direction == TransferDirection.FirstToSecondEndPoint ? TransferResource.Target : TransferResource.Source; }
+			get { return Direction == TransferDirection.MasterToSlave ? TransferResource.Target : TransferResource.Source; }
 		}
 
 		public bool TransferEnabled
@@ -143,13 +143,13 @@ namespace ValleTia.Transfer
 				OnPropertyChanged("DisabledReason");
 				if (_isTransferring || _isUpdating || _engine == null)
 					return false;
-				ITransferEndpoint source = Direction == TransferDirection.FirstToSecondEndPoint ? _engine.FirstEndPoint : _engine.SecondEndPoint;
+				ITransferEndpoint source = Direction == TransferDirection.MasterToSlave ? _engine.FirstEndPoint : _engine.SecondEndPoint;
 				if (!source.HasReadAccess("/RAPID", out _disabledReason))
 				{
 					OnPropertyChanged("DisabledReason");
 					return false;
 				}
-				ITransferEndpoint target = Direction == TransferDirection.FirstToSecondEndPoint ? _engine.SecondEndPoint : _engine.FirstEndPoint;
+				ITransferEndpoint target = Direction == TransferDirection.MasterToSlave ? _engine.SecondEndPoint : _engine.FirstEndPoint;
 				if (!target.HasWriteAccess("/RAPID", out _disabledReason))
 				{
 					OnPropertyChanged("DisabledReason");
@@ -196,8 +196,8 @@ namespace ValleTia.Transfer
 				// The confirmation counts only file and module nodes, grouped by their planned
 				// action.
 				IEnumerable<TransferElement> files = _rootNode.Descendants<TransferElement>((TransferElement n) => n.Type == TransferElementType.File || n.Type == TransferElementType.Module);
-				string conf = String.Format(TransferResource.TransferSummary, Direction == TransferDirection.FirstToSecondEndPoint ? _relation.FirstEndPoint.DisplayName : _relation.SecondEndPoint.DisplayName,
-					Direction == TransferDirection.FirstToSecondEndPoint ? _relation.SecondEndPoint.DisplayName : _relation.FirstEndPoint.DisplayName, files.Count((TransferElement m) => m.Action == TransferElementAction.Create),
+				string conf = String.Format(TransferResource.TransferSummary, Direction == TransferDirection.MasterToSlave ? _relation.FirstEndPoint.DisplayName : _relation.SecondEndPoint.DisplayName,
+					Direction == TransferDirection.MasterToSlave ? _relation.SecondEndPoint.DisplayName : _relation.FirstEndPoint.DisplayName, files.Count((TransferElement m) => m.Action == TransferElementAction.Create),
 					files.Count((TransferElement m) => m.Action == TransferElementAction.Update), files.Count((TransferElement m) => m.Action == TransferElementAction.Delete));
 				if (ShellTaskDialog.ShowQuestionYesNo(conf) == DialogResult.No)
 					return;
@@ -241,8 +241,8 @@ namespace ValleTia.Transfer
 				TransferElement fileElem = (TransferElement)moduleElem.Parent.Parent;
 				// Master is the first end point. It is the source only when copying first to
 				// second.
-				IAstNode sour = Direction == TransferDirection.FirstToSecondEndPoint ? decElem.MasterAstNode : decElem.SlaveAstNode;
-				IAstNode targ = Direction == TransferDirection.FirstToSecondEndPoint ? decElem.SlaveAstNode : decElem.MasterAstNode;
+				IAstNode sour = Direction == TransferDirection.MasterToSlave ? decElem.MasterAstNode : decElem.SlaveAstNode;
+				IAstNode targ = Direction == TransferDirection.MasterToSlave ? decElem.SlaveAstNode : decElem.MasterAstNode;
 				string sourceText = GetFullLineSubstring(moduleElem.SourceModuleText, sour.StartOffset.Value, sour.Length);
 				string targetText = GetFullLineSubstring(moduleElem.TargetModuleText, targ.StartOffset.Value, targ.Length);
 				DiffFileWindow diff = new DiffFileWindow(TransferResource.Source, TransferResource.Target, sourceText, targetText, DiffTextType.Unknown);

@@ -6,8 +6,6 @@ namespace ValleTia.Transfer
 	public enum TransferDirection
 	{
 		MasterToSlave,
-		SlaveToMaster,
-		FirstToSecond = MasterToSlave,
-		FirstToSecondEndPoint = MasterToSlave
+		SlaveToMaster
 	}
 }

@@ -456,8 +456,8 @@ namespace ValleTia.Transfer
         public void UpdateTaskOrDirectoryState(TransferElement elem, TransferDirection direction)
         {
             // first check access
-            var sourceEndpoint = direction == TransferDirection.FirstToSecond ? FirstEndPoint : SecondEndPoint;
-            var targetEndpoint = direction == TransferDirection.FirstToSecond ? SecondEndPoint : FirstEndPoint;
+            var sourceEndpoint = direction == TransferDirection.MasterToSlave ? FirstEndPoint : SecondEndPoint;
+            var targetEndpoint = direction == TransferDirection.MasterToSlave ? SecondEndPoint : FirstEndPoint;
 
             string reason;
 
@@ -563,8 +563,8 @@ namespace ValleTia.Transfer
 
         public void AnalyzeFileElement(TransferElement fileElem, TransferDirection direction)
         {
-            var existsInSource = direction == TransferDirection.FirstToSecond ? fileElem.ExistsInMaster : fileElem.ExistsInSlave;
-            var existsInTarget = direction == TransferDirection.FirstToSecond ? fileElem.ExistsInSlave : fileElem.ExistsInMaster;
+            var existsInSource = direction == TransferDirection.MasterToSlave ? fileElem.ExistsInMaster : fileElem.ExistsInSlave;
+            var existsInTarget = direction == TransferDirection.MasterToSlave ? fileElem.ExistsInSlave : fileElem.ExistsInMaster;
 
             if (fileElem.IsChecked == false)
                 fileElem.Action = TransferElementAction.Exclude;
@@ -584,8 +584,8 @@ namespace ValleTia.Transfer
             // text merged for a previous direction or selection.
             moduleElem.ResultModuleText = null; // the module needs to be updated if we analyze again
 
-            var existsInSource = direction == TransferDirection.FirstToSecond ? moduleElem.ExistsInMaster : moduleElem.ExistsInSlave;
-            var existsInTarget = direction == TransferDirection.FirstToSecond ? moduleElem.ExistsInSlave : moduleElem.ExistsInMaster;
+            var existsInSource = direction == TransferDirection.MasterToSlave ? moduleElem.ExistsInMaster : moduleElem.ExistsInSlave;
+            var existsInTarget = direction == TransferDirection.MasterToSlave ? moduleElem.ExistsInSlave : moduleElem.ExistsInMaster;
 
             if (moduleElem.IsChecked == false)
             {
@@ -627,11 +627,11 @@ namespace ValleTia.Transfer
                 {
                     // ExistsInMaster and ExistsInSlave are fixed to the two endpoints, so which
                     // one is missing maps to Create or Delete depending on the direction.
-                    elem.Action = direction == TransferDirection.FirstToSecond ? TransferElementAction.Delete : TransferElementAction.Create;
+                    elem.Action = direction == TransferDirection.MasterToSlave ? TransferElementAction.Delete : TransferElementAction.Create;
                 }
                 else if (!elem.ExistsInSlave)
                 {
-                    elem.Action = direction == TransferDirection.FirstToSecond ? TransferElementAction.Create : TransferElementAction.Delete;
+                    elem.Action = direction == TransferDirection.MasterToSlave ? TransferElementAction.Create : TransferElementAction.Delete;
                 }
                 else
                 {
@@ -660,11 +660,11 @@ namespace ValleTia.Transfer
                 }
                 else if (!elem.ExistsInMaster)
                 {
-                    elem.Action = direction == TransferDirection.FirstToSecond ? TransferElementAction.Delete : TransferElementAction.Create;
+                    elem.Action = direction == TransferDirection.MasterToSlave ? TransferElementAction.Delete : TransferElementAction.Create;
                 }
                 else if (!elem.ExistsInSlave)
                 {
-                    elem.Action = direction == TransferDirection.FirstToSecond ? TransferElementAction.Create : TransferElementAction.Delete;
+                    elem.Action = direction == TransferDirection.MasterToSlave ? TransferElementAction.Create : TransferElementAction.Delete;
                 }
                 else
                 {
@@ -793,9 +793,9 @@ namespace ValleTia.Transfer
 
         public async Task<bool> Transfer(TransferElement root, TransferDirection direction)
         {            
-            var targetRef = direction == TransferDirection.FirstToSecond ? _relation.SecondEndPoint : _relation.FirstEndPoint;
-            var targetEndpoint = direction == TransferDirection.FirstToSecond ? SecondEndPoint : FirstEndPoint;
-            var sourceEndpoint = direction == TransferDirection.FirstToSecond ? FirstEndPoint : SecondEndPoint;
+            var targetRef = direction == TransferDirection.MasterToSlave ? _relation.SecondEndPoint : _relation.FirstEndPoint;
+            var targetEndpoint = direction == TransferDirection.MasterToSlave ? SecondEndPoint : FirstEndPoint;
+            var sourceEndpoint = direction == TransferDirection.MasterToSlave ? FirstEndPoint : SecondEndPoint;
 
             // Every write goes through the target's transaction. The lambda's return value tells
             // whether the run finished or was cancelled.
@@ -818,9 +818,9 @@ namespace ValleTia.Transfer
                                 {
                                     case TransferElementAction.Create:
                                         {
-                                            var text = direction == TransferDirection.FirstToSecond ? moduleElem.MasterModuleText : moduleElem.SlaveModuleText;
+                                            var text = direction == TransferDirection.MasterToSlave ? moduleElem.MasterModuleText : moduleElem.SlaveModuleText;
 
-                                            var moduleAttrs = direction == TransferDirection.FirstToSecond ? moduleElem.MasterModuleAttrs : moduleElem.SlaveModuleAttrs;
+                                            var moduleAttrs = direction == TransferDirection.MasterToSlave ? moduleElem.MasterModuleAttrs : moduleElem.SlaveModuleAttrs;
                                             // A created module gets the source module's
                                             // attributes, and the file is created before its text
                                             // is written.
@@ -954,7 +954,7 @@ namespace ValleTia.Transfer
             // replace changed stuff in the source module text
             var splicedNodes = moduleElem.Children.Descendants<WpfTreeNode>(e => e.Children).OfType<TransferDeclarationElement>().Where(e => e.Action == TransferElementAction.Exclude).Where(e => e.ExistsInMaster && e.ExistsInSlave); // notice that we select those that *are* excluded
 
-            if (direction == TransferDirection.FirstToSecond)
+            if (direction == TransferDirection.MasterToSlave)
             {
                 splicedNodes = splicedNodes.OrderBy(e => e.MasterAstNode.StartOffset.Value); // make sure they're ordered correctly
             }
@@ -964,16 +964,16 @@ namespace ValleTia.Transfer
             }
 
             var sb = new StringBuilder();
-            var sourceText = direction == TransferDirection.FirstToSecond ? moduleElem.MasterModuleText : moduleElem.SlaveModuleText;
+            var sourceText = direction == TransferDirection.MasterToSlave ? moduleElem.MasterModuleText : moduleElem.SlaveModuleText;
             moduleElem.SourceModuleText = sourceText;
-            var targetText = direction == TransferDirection.FirstToSecond ? moduleElem.SlaveModuleText : moduleElem.MasterModuleText;
+            var targetText = direction == TransferDirection.MasterToSlave ? moduleElem.SlaveModuleText : moduleElem.MasterModuleText;
             moduleElem.TargetModuleText = targetText;
 
             var ind = 0;
             foreach (var declElem in splicedNodes)
             {
-                var sourceNode = direction == TransferDirection.FirstToSecond ? declElem.MasterAstNode : declElem.SlaveAstNode;
-                var targetNode = direction == TransferDirection.FirstToSecond ? declElem.SlaveAstNode : declElem.MasterAstNode;
+                var sourceNode = direction == TransferDirection.MasterToSlave ? declElem.MasterAstNode : declElem.SlaveAstNode;
+                var targetNode = direction == TransferDirection.MasterToSlave ? declElem.SlaveAstNode : declElem.MasterAstNode;
 
                 // add the source text until the start of the spliced node
                 var firstLen = sourceNode.StartOffset.Value - ind;
