@@ -81,7 +81,7 @@ namespace ValleTia.Transfer
             {
                 var path = GetPath(url);
 
-                var attrs = (RobModuleAttributes)0;
+                var attrs = RobModuleAttributes.None;
 
                 if (path.EndsWith(".sys", StringComparison.InvariantCultureIgnoreCase))
                 {

@@ -72,9 +72,7 @@ namespace ValleTia.Transfer
 
         static void cmd_TrackCommandBarControl(object sender, TrackCommandBarControlEventArgs e)
         {
-            var id = e.Id;
-
-            switch (id)
+            switch (e.Id)
             {
                 case "OpenRelation":
                     {
@@ -103,9 +101,7 @@ namespace ValleTia.Transfer
 
         static void TransferCommands_UpdateCommandUI(object sender, UpdateCommandUIEventArgs e)
         {
-            var id = e.Id;
-
-            switch (id)
+            switch (e.Id)
             {
                 case "CreateRelation":
                     e.Enabled = ControllerManager.ControllerReferences.Any();

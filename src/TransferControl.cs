@@ -69,10 +69,10 @@ namespace ValleTia.Transfer
 				return;
 			}
 			UIEnvironment.Idle += UIEnvironment_Idle;
-			_engine.FirstEndPoint.AccessChange += (Action<string>)EndPoint_AccessChange;
-			_engine.SecondEndPoint.AccessChange += (Action<string>)EndPoint_AccessChange;
-			_engine.FirstEndPoint.RapidChange += (Action<string>)EndPoint_RapidChange;
-			_engine.SecondEndPoint.RapidChange += (Action<string>)EndPoint_RapidChange;
+			_engine.FirstEndPoint.AccessChange += EndPoint_AccessChange;
+			_engine.SecondEndPoint.AccessChange += EndPoint_AccessChange;
+			_engine.FirstEndPoint.RapidChange += EndPoint_RapidChange;
+			_engine.SecondEndPoint.RapidChange += EndPoint_RapidChange;
 			_engine.ModuleFailed += _engine_ModuleFailed;
 			InvalidateTree();
 		}
@@ -81,10 +81,10 @@ namespace ValleTia.Transfer
 		{
 			if (_engine == null)
 				return;
-			_engine.FirstEndPoint.AccessChange -= (Action<string>)EndPoint_AccessChange;
-			_engine.SecondEndPoint.AccessChange -= (Action<string>)EndPoint_AccessChange;
-			_engine.FirstEndPoint.RapidChange -= (Action<string>)EndPoint_RapidChange;
-			_engine.SecondEndPoint.RapidChange -= (Action<string>)EndPoint_RapidChange;
+			_engine.FirstEndPoint.AccessChange -= EndPoint_AccessChange;
+			_engine.SecondEndPoint.AccessChange -= EndPoint_AccessChange;
+			_engine.FirstEndPoint.RapidChange -= EndPoint_RapidChange;
+			_engine.SecondEndPoint.RapidChange -= EndPoint_RapidChange;
 			_engine.Dispose();
 			UIEnvironment.Idle -= UIEnvironment_Idle;
 		}

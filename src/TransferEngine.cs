@@ -502,7 +502,7 @@ namespace ValleTia.Transfer
                 // A declaration on one side only has a disabled checkbox. It follows its category:
                 // false when the category is unchecked, otherwise true. Because categories are
                 // never given a check state, this normally yields true.
-                elem.IsChecked = (((TransferElement)elem.Parent).IsChecked == false ? false : default(bool?)) ?? true;
+                elem.IsChecked = ((TransferElement)elem.Parent).IsChecked != false;
             }
             else
             {
@@ -799,7 +799,7 @@ namespace ValleTia.Transfer
 
             // Every write goes through the target's transaction. The lambda's return value tells
             // whether the run finished or was cancelled.
-            var success = await targetEndpoint.WriteTransaction(async () =>
+            return await targetEndpoint.WriteTransaction(async () =>
             {
                 foreach (TransferElement taskOrHomeElem in root.Children)
                 {
@@ -945,8 +945,6 @@ namespace ValleTia.Transfer
                 }
                 return true;
             });
-
-            return success;
         }
 
         void ComputeResultModuleText(TransferModuleElement moduleElem, TransferDirection direction)

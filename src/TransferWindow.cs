@@ -71,7 +71,7 @@ namespace ValleTia.Transfer
 
         public async Task Init()
         {
-            await ((TransferControl)((ElementHost)Control).Child).Init();
+            await _transferControl.Init();
         }
     }
 }
