@@ -9,7 +9,7 @@ namespace ValleTia.Transfer
 	{
 		void EnsureStation();
 		/// <summary>
-		/// Returns a string, likely passed as systemId to SyncToStation.
+		/// Returns the system id that SyncToStation takes.
 		/// </summary>
 		Task<string> StartStationController(string systemPath);
 		Task SyncToStation(string systemId);

@@ -28,9 +28,9 @@ namespace ValleTia.Transfer
             // controller that is no longer referenced is closed.
             if (Project.ActiveProject == null)
             {
-                foreach (var w0 in UIEnvironment.Windows.OfType<TransferWindow>().ToArray())
+                foreach (var window in UIEnvironment.Windows.OfType<TransferWindow>().ToArray())
                 {
-                    var rel = w0.Tag as TransferRelation;
+                    var rel = window.Tag as TransferRelation;
 
                     foreach (var ep in new[] { rel.FirstEndPoint, rel.SecondEndPoint })
                     {
@@ -38,7 +38,7 @@ namespace ValleTia.Transfer
                         // closed twice.
                         if ((ep.Type == "VC") && (ControllerManager.ControllerReferences[new Guid(ep.Id)] == null))
                         {
-                            w0.Close();
+                            window.Close();
 
                             break;
                         }

@@ -241,10 +241,10 @@ namespace ValleTia.Transfer
 				TransferElement fileElem = (TransferElement)moduleElem.Parent.Parent;
 				// Master is the first end point. It is the source only when copying first to
 				// second.
-				IAstNode sour = Direction == TransferDirection.MasterToSlave ? decElem.MasterAstNode : decElem.SlaveAstNode;
-				IAstNode targ = Direction == TransferDirection.MasterToSlave ? decElem.SlaveAstNode : decElem.MasterAstNode;
-				string sourceText = GetFullLineSubstring(moduleElem.SourceModuleText, sour.StartOffset.Value, sour.Length);
-				string targetText = GetFullLineSubstring(moduleElem.TargetModuleText, targ.StartOffset.Value, targ.Length);
+				IAstNode sourceNode = Direction == TransferDirection.MasterToSlave ? decElem.MasterAstNode : decElem.SlaveAstNode;
+				IAstNode targetNode = Direction == TransferDirection.MasterToSlave ? decElem.SlaveAstNode : decElem.MasterAstNode;
+				string sourceText = GetFullLineSubstring(moduleElem.SourceModuleText, sourceNode.StartOffset.Value, sourceNode.Length);
+				string targetText = GetFullLineSubstring(moduleElem.TargetModuleText, targetNode.StartOffset.Value, targetNode.Length);
 				DiffFileWindow diff = new DiffFileWindow(TransferResource.Source, TransferResource.Target, sourceText, targetText, DiffTextType.Unknown);
 				diff.SetCategoryToCompare();
 				UIEnvironment.Windows.Add(diff);
@@ -316,10 +316,10 @@ namespace ValleTia.Transfer
 			}
 		}
 
-		void _engine_ModuleFailed(string arg1, CancelEventArgs arg2)
+		void _engine_ModuleFailed(string caption, CancelEventArgs e)
 		{
 			// Answering No cancels the rest of the transfer.
-			arg2.Cancel = ShellTaskDialog.ShowQuestionYesNo(String.Format(TransferResource.ModuleFailed, arg1)) == DialogResult.No;
+			e.Cancel = ShellTaskDialog.ShowQuestionYesNo(String.Format(TransferResource.ModuleFailed, caption)) == DialogResult.No;
 		}
 
 		void OnPropertyChanged(string name)

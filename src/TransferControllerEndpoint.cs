@@ -158,7 +158,7 @@ namespace ValleTia.Transfer
       OnAccessChange("/RAPID");
     }
 
-    private void TaskExecutionStateChanged(string taskName, RobExecutionState a)
+    private void TaskExecutionStateChanged(string taskName, RobExecutionState state)
     {
       OnAccessChange("/RAPID/" + taskName);
     }
